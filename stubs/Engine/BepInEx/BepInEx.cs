@@ -50,7 +50,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -112,7 +111,7 @@ namespace BepInEx.Bootstrap
                     var info = new PluginInfo { Metadata = metadata, Location = path };
                     PluginInfos[metadata.GUID] = info;
                     Log.LogInfo("Loading [" + metadata.Name + " " + metadata.Version + "]");
-                    info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
+                    manager.AddComponent(type);
                 }
             }
             Log.LogInfo("Chainloader startup complete");

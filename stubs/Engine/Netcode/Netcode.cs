@@ -10,11 +10,8 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        Invalid,
-        None,
-        Temp,
-        TempJob,
-        Persistent
+        Temp = 2,
+        Persistent = 4
     }
 }
 
@@ -24,11 +21,8 @@ namespace Unity.Netcode
 
     public enum NetworkDelivery
     {
-        Unreliable,
-        UnreliableSequenced,
-        Reliable,
-        ReliableSequenced,
-        ReliableFragmentedSequenced
+        UnreliableSequenced = 1,
+        ReliableSequenced = 3
     }
 
     public class NetworkManager : MonoBehaviour

@@ -9,9 +9,7 @@ namespace UnityEngine
     public enum AudioType
     {
         UNKNOWN = 0,
-        MPEG = 13,
-        OGGVORBIS = 14,
-        WAV = 20
+        MPEG = 13
     }
 
     public class AudioClip : Object
@@ -65,8 +63,7 @@ namespace UnityEngine.Networking
             InProgress,
             Success,
             ConnectionError,
-            ProtocolError,
-            DataProcessingError
+            DataProcessingError = 4
         }
 
         public UnityWebRequest(string url)

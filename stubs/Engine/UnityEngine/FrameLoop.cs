@@ -85,11 +85,9 @@ namespace UnityEngine
 
     public enum LogType
     {
-        Error,
-        Assert,
-        Warning,
-        Log,
-        Exception
+        Error = 0,
+        Warning = 2,
+        Log = 3
     }
 
     public delegate void LogCallback(string condition, string stackTrace, LogType type);

@@ -37,11 +37,6 @@ namespace UnityEngine
             return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         }
 
-        public override string ToString()
-        {
-            return name + " (" + GetType().FullName + ")";
-        }
-
         public static void Destroy(Object obj, float t = 0f)
         {
             if (obj is null) return;

@@ -9,7 +9,7 @@ namespace ZBrolyReskin
     /// Plays the StartGrab trigger on the model when the enemy attacks, from the RPC hook or from
     /// the attackingPlayer flag rising to true, and reports IsGrabbing to walk sync.
     /// </summary>
-    public class ZBrolyGrabSync : MonoBehaviour
+    public class ZBrolyGrabSync2 : MonoBehaviour
     {
         private Component originalEnemy;
         private Animator brolyAnimator;

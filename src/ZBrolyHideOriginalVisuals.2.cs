@@ -8,7 +8,7 @@ namespace ZBrolyReskin
     /// Disables the original body renderers under the enemy and keeps them off, because other code
     /// may turn them back on.
     /// </summary>
-    public class ZBrolyHideOriginalVisuals :
+    public class ZBrolyHideOriginalVisuals2 :
         MonoBehaviour
     {
         public Transform enemyRoot;

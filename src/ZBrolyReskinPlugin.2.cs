@@ -9,7 +9,7 @@ namespace ZBrolyReskin
 {
     [BepInPlugin("com.zbroly.reskin", "Z Broly Reskin", "1.0.0")]
     [BepInDependency("ModAuthorOne.BrolyCulo")]
-    public class ZBrolyReskinPlugin : BaseUnityPlugin
+    public class ZBrolyReskinPlugin2 : BaseUnityPlugin
     {
         /// <summary>
         /// Static so the Harmony postfixes, which are static, can reach the prefab; stays null if
@@ -105,7 +105,7 @@ namespace ZBrolyReskin
             harmony.Patch(
                 startMethod,
                 postfix: new HarmonyMethod(
-                    typeof(ZBrolyReskinPlugin),
+                    typeof(ZBrolyReskinPlugin2),
                     nameof(OnBCStart)
                 )
             );
@@ -119,7 +119,7 @@ namespace ZBrolyReskin
                 harmony.Patch(
                     attackMethod,
                     postfix: new HarmonyMethod(
-                        typeof(ZBrolyReskinPlugin),
+                        typeof(ZBrolyReskinPlugin2),
                         nameof(OnBCGrab)
                     )
                 );

@@ -6,7 +6,7 @@ namespace ZBrolyReskin
     /// Drives the IsWalking bool and playback speed from how fast the enemy root moves on the
     /// ground plane, and gives grabbing priority over walking.
     /// </summary>
-    public class ZBrolyWalkSync : MonoBehaviour
+    public class ZBrolyWalkSync2 : MonoBehaviour
     {
         public Transform enemyRoot;
         public Animator brolyAnimator;

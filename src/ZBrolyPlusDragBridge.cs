@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx;
 using HarmonyLib;
 using Unity.Collections;
 using Unity.Netcode;
@@ -119,7 +118,6 @@ namespace ZBrolyReskin
         private float nextSkipLog;
         private int hookCalls;
         private int frames;
-        private bool lastListening;
 
         private void Update()
         {
@@ -230,7 +228,7 @@ namespace ZBrolyReskin
                 try
                 {
                     using (FastBufferWriter writer = MakeWriter(packet))
-                        boundMessages.SendNamedMessage(UplinkName, 0UL, writer, final ? NetworkDelivery.ReliableSequenced : NetworkDelivery.UnreliableSequenced);
+                        boundMessages.SendNamedMessage(UplinkName, NetworkManager.ServerClientId, writer, final ? NetworkDelivery.ReliableSequenced : NetworkDelivery.UnreliableSequenced);
                     LogOccasionally("OWNER_SEND", packet);
                 }
                 catch (Exception ex) { Debug.LogError("[Z Broly Reskin] BC+ BRIDGE: send failed: " + ex); }
@@ -252,7 +250,7 @@ namespace ZBrolyReskin
             // A client may only move a monster that the server's spawn manager says it owns. The
             // packet's claimed owner must also match the sender, and the host's id 0 is refused
             // here.
-            if (!TryFindPlus(packet.networkId, out obj, out ai) || ai.isEnemyDead || senderClientId == 0UL || packet.ownerClientId != senderClientId || obj.OwnerClientId != senderClientId || !ValidPosition(packet.position) || float.IsNaN(packet.yaw) || float.IsInfinity(packet.yaw)) return;
+            if (!TryFindPlus(packet.networkId, out obj, out ai) || ai.isEnemyDead || senderClientId == NetworkManager.ServerClientId || packet.ownerClientId != senderClientId || obj.OwnerClientId != senderClientId || !ValidPosition(packet.position) || float.IsNaN(packet.yaw) || float.IsInfinity(packet.yaw)) return;
             StreamState state = GetState(packet.networkId);
             if (!AcceptPacket(state, packet, ai.transform.position, true)) return;
             LogOccasionally("HOST_RECEIVED", packet);
@@ -388,13 +386,13 @@ namespace ZBrolyReskin
             // The payload is 8+8+4+12+4+1 = 37 bytes, which fits the 96-byte buffer. The caller's
             // using block disposes the persistent allocation.
             FastBufferWriter writer = new FastBufferWriter(96, Allocator.Persistent, -1);
-            writer.WriteValueSafe(ref packet.networkId);
-            writer.WriteValueSafe(ref packet.ownerClientId);
-            writer.WriteValueSafe(ref packet.sequence);
-            writer.WriteValueSafe(ref packet.position);
-            writer.WriteValueSafe(ref packet.yaw);
+            writer.WriteValueSafe(in packet.networkId);
+            writer.WriteValueSafe(in packet.ownerClientId);
+            writer.WriteValueSafe(in packet.sequence);
+            writer.WriteValueSafe(in packet.position);
+            writer.WriteValueSafe(in packet.yaw);
             byte flags = (byte)(packet.final ? 1 : 0);
-            writer.WriteValueSafe(ref flags);
+            writer.WriteValueSafe(in flags);
             return writer;
         }
         /// <summary>
@@ -417,8 +415,8 @@ namespace ZBrolyReskin
         /// <summary>
         /// A squared magnitude under 1e8 keeps positions within 10,000 units of the origin.
         /// </summary>
-        private static bool ValidPosition(Vector3 p) { return Good(p.x) && Good(p.y) && Good(p.z) && p.sqrMagnitude < 100000000f; }
-        private static bool Good(float f) { return !float.IsNaN(f) && !float.IsInfinity(f); }
+        private static bool ValidPosition(Vector3 p) { return IsFinite(p.x) && IsFinite(p.y) && IsFinite(p.z) && p.sqrMagnitude < 100000000f; }
+        private static bool IsFinite(float f) { return !float.IsNaN(f) && !float.IsInfinity(f); }
         private static readonly FieldInfo EnemyServerPosition = AccessTools.Field(typeof(EnemyAI), "serverPosition");
         private sealed class StreamState
         {

@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx;
-using BepInEx.Bootstrap;
-using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace ZBrolyReskin
 {
@@ -229,7 +225,7 @@ namespace ZBrolyReskin
             try
             {
                 // Client id 0 is the server.
-                using (FastBufferWriter writer = Write(evt)) messages.SendNamedMessage(Up, 0UL, writer, NetworkDelivery.ReliableSequenced);
+                using (FastBufferWriter writer = Write(evt)) messages.SendNamedMessage(Up, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
                 if (!snapshot) Debug.Log("[Z Broly Reskin] BC+ FX: OWNER_SEND type=" + type + " mute=" + muted + " point=" + point.ToString("F2"));
             }
             catch (Exception e) { Debug.LogError("[Z Broly Reskin] BC+ FX: owner send failed " + e); }
@@ -241,7 +237,7 @@ namespace ZBrolyReskin
             NetworkObject obj; EnemyAI ai;
             // The sender must be a client (not 0), must name itself as owner and must actually own
             // the object. This stops a client from reporting events for an enemy it doesn't own.
-            if (!TryGetPlus(evt.id, out obj, out ai) || evt.owner != sender || sender == 0 || obj.OwnerClientId != sender || !IsValid(evt)) return;
+            if (!TryGetPlus(evt.id, out obj, out ai) || evt.owner != sender || sender == NetworkManager.ServerClientId || obj.OwnerClientId != sender || !IsValid(evt)) return;
             if (!MarkEvent(evt)) return;
             Debug.Log("[Z Broly Reskin] BC+ FX: HOST_RECEIVED type=" + evt.type + " mute=" + evt.muted);
             Apply(evt, ai);
@@ -252,7 +248,7 @@ namespace ZBrolyReskin
         {
             // Downlinks are accepted only from the server (id 0). The owner ignores them because
             // it has already applied the event.
-            if (network == null || network.IsServer || sender != 0) return;
+            if (network == null || network.IsServer || sender != NetworkManager.ServerClientId) return;
             EventData evt; try { evt = Read(reader); } catch (Exception e) { Debug.LogWarning("[Z Broly Reskin] BC+ FX bad downlink: " + e); return; }
             NetworkObject obj; EnemyAI ai;
             if (!TryGetPlus(evt.id, out obj, out ai) || obj.OwnerClientId != evt.owner || ai.IsOwner || !IsValid(evt)) return;
@@ -287,7 +283,7 @@ namespace ZBrolyReskin
                 {
                     // Client 0 is skipped because the server applies events itself; the same
                     // writer is sent to every other client.
-                    foreach (ulong client in network.ConnectedClientsIds) { if (client == 0 || client == origin) continue; messages.SendNamedMessage(Down, client, writer, NetworkDelivery.ReliableSequenced); }
+                    foreach (ulong client in network.ConnectedClientsIds) { if (client == NetworkManager.ServerClientId || client == origin) continue; messages.SendNamedMessage(Down, client, writer, NetworkDelivery.ReliableSequenced); }
                 }
             }
             catch (Exception e) { Debug.LogError("[Z Broly Reskin] BC+ FX: relay failed " + e); }
@@ -353,7 +349,7 @@ namespace ZBrolyReskin
         /// </summary>
         private static EventData Read(FastBufferReader reader)
         {
-            EventData evt = new EventData { muted = false };
+            EventData evt = new EventData();
             reader.ReadValueSafe(out evt.type); reader.ReadValueSafe(out evt.id); reader.ReadValueSafe(out evt.owner); reader.ReadValueSafe(out evt.sequence);
             byte muted; reader.ReadValueSafe(out muted); reader.ReadValueSafe(out evt.point); evt.muted = muted != 0;
             return evt;

@@ -3,6 +3,7 @@ using System.Reflection;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace ZBrolyReskin
 {
@@ -46,7 +47,7 @@ namespace ZBrolyReskin
             brolyPrefab = assets[0];
             Logger.LogInfo("Z Broly prefab loaded: " + brolyPrefab.name);
 
-            System.Type type = null;
+            Type type = null;
             foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
             {
                 if (asm.GetName().Name != "ModAuthorTwo.BrolyCulo") continue;
@@ -122,7 +123,7 @@ namespace ZBrolyReskin
             // drag and effects bridges. Otherwise neither bridge is installed.
             MethodInfo plusSendMethod = AccessTools.DeclaredMethod(
                 type, "SendPosStream",
-                new System.Type[]
+                new Type[]
                 {
                     typeof(Vector3),
                     typeof(float),
@@ -140,7 +141,7 @@ namespace ZBrolyReskin
 
                 MethodInfo nativePositionRpc = AccessTools.DeclaredMethod(
                     type, "PosStreamClientRpc",
-                    new System.Type[]
+                    new Type[]
                     {
                         typeof(Vector3),
                         typeof(float),
@@ -197,7 +198,7 @@ namespace ZBrolyReskin
             // into the patched Start method.
             try
             {
-                Component enemy =__instance as Component;
+                Component enemy = __instance as Component;
 
                 if (enemy == null || brolyPrefab == null)
                 {
@@ -327,17 +328,17 @@ namespace ZBrolyReskin
                 }
 
                 // Grab sync is created first because the walk sync holds a reference to it.
-                ZBrolyGrabSync grabSync =visual.AddComponent<ZBrolyGrabSync>();
+                ZBrolyGrabSync grabSync = visual.AddComponent<ZBrolyGrabSync>();
 
                 grabSync.Configure(enemy,animator);
 
-                ZBrolyWalkSync walk =visual.AddComponent<ZBrolyWalkSync>();
+                ZBrolyWalkSync walk = visual.AddComponent<ZBrolyWalkSync>();
 
                 walk.enemyRoot = enemy.transform;
                 walk.brolyAnimator = animator;
                 walk.grabSync = grabSync;
 
-                ZBrolyHideOriginalVisuals hide =visual.AddComponent<ZBrolyHideOriginalVisuals>();
+                ZBrolyHideOriginalVisuals hide = visual.AddComponent<ZBrolyHideOriginalVisuals>();
 
                 // Both roots are assigned before HideNow, since it runs immediately rather than
                 // waiting for a later frame.
@@ -348,11 +349,11 @@ namespace ZBrolyReskin
 
 
 
-                ZBrolyChaseMusic music =visual.AddComponent<ZBrolyChaseMusic>();
+                ZBrolyChaseMusic music = visual.AddComponent<ZBrolyChaseMusic>();
 
                 music.Initialize(enemy.transform,customMusicPath);
 
-                ZBrolyChaseAudioSync audioSync =visual.AddComponent<ZBrolyChaseAudioSync>();
+                ZBrolyChaseAudioSync audioSync = visual.AddComponent<ZBrolyChaseAudioSync>();
 
                 audioSync.Initialize(enemy);
 
@@ -501,7 +502,7 @@ namespace ZBrolyReskin
             // The keyword selects the alpha-tested shader variant. Queue 2450 is Unity's AlphaTest
             // queue, drawn after opaque geometry at 2000.
             face.EnableKeyword("_ALPHATEST_ON");
-            face.renderQueue = 2450;
+            face.renderQueue = (int)RenderQueue.AlphaTest;
 
             if (face.HasProperty("_DoubleSidedEnable"))
                 face.SetFloat("_DoubleSidedEnable",0f);
@@ -571,7 +572,7 @@ namespace ZBrolyReskin
                     material.SetFloat("_Cutoff",0.3f);
 
                 material.EnableKeyword("_ALPHATEST_ON");
-                material.renderQueue = 2450;
+                material.renderQueue = (int)RenderQueue.AlphaTest;
             }
 
             return material;
@@ -584,16 +585,16 @@ namespace ZBrolyReskin
         {
             try
             {
-                Component enemy =__instance as Component;
+                Component enemy = __instance as Component;
 
                 if (enemy == null) return;
 
                 // Enemies that were never skinned have no such child, so grabs on them do nothing.
-                Transform visual =enemy.transform.Find("ZBrolyVisual");
+                Transform visual = enemy.transform.Find("ZBrolyVisual");
 
                 if (visual == null) return;
 
-                ZBrolyGrabSync sync =visual.GetComponent<ZBrolyGrabSync>();
+                ZBrolyGrabSync sync = visual.GetComponent<ZBrolyGrabSync>();
 
                 if (sync != null) sync.TriggerGrab("AttackPlayerClientRpc");
             }

@@ -1,5 +1,6 @@
-// Stand-in for the Unity engine (UnityEngine): renderers, shaders and materials. Nothing is drawn;
-// a material keeps its values, keywords and render queue, and knows its shader's properties.
+// Stand-in for the Unity engine (UnityEngine, UnityEngine.Rendering): renderers, shaders, materials and
+// render queues. Nothing is drawn; a material keeps its values, keywords and render queue, and knows
+// its shader's properties.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -76,5 +77,13 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum RenderQueue
+    {
+        AlphaTest = 2450
     }
 }

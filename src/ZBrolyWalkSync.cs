@@ -17,7 +17,7 @@ namespace ZBrolyReskin
         /// <summary>
         /// About 1.111.
         /// </summary>
-        private const float GRAB_SPEED = 1.00f / 0.9f;
+        private const float GRAB_SPEED = 1.00f / WALK_SPEED;
 
         private const float MOVE_THRESHOLD = 0.12f;
         /// <summary>

@@ -40,19 +40,19 @@ namespace ZBrolyReskin
                     StringComparison.OrdinalIgnoreCase
                 );
 
-                bool isOriginalAssFirst = string.Equals(
+                bool isOriginalAssLeft = string.Equals(
                     rendererName,
                     "Ass_L",
                     StringComparison.OrdinalIgnoreCase
                 );
 
-                bool isOriginalAssSecond = string.Equals(
+                bool isOriginalAssRight = string.Equals(
                     rendererName,
                     "Ass_R",
                     StringComparison.OrdinalIgnoreCase
                 );
 
-                if (!isOriginalBody && !isOriginalAssFirst && !isOriginalAssSecond)
+                if (!isOriginalBody && !isOriginalAssLeft && !isOriginalAssRight)
                 {
                     continue;
                 }
